@@ -1,0 +1,28 @@
+using System.Diagnostics;
+
+namespace LANDELIX.Core.Game;
+
+/// <summary>
+/// 게임 JVM에 넘기는 인증 복구 환경 변수 계약.
+/// 게임 측 계약(코드 수정 금지)과 값이 일치해야 한다.
+/// </summary>
+public static class AuthenticationRecovery
+{
+    public const string NonceVariable = "PRILEVIA_AUTH_RECOVERY_NONCE";
+
+    public static string RequestPath(string gameDirectory, string nonce)
+        => Path.Combine(gameDirectory, ".prilevia-auth-recovery", nonce + ".json");
+
+    /// <summary>
+    /// A fresh nonce is made on every call, so each launch attempt gets its own request file under
+    /// RequestPath.
+    /// </summary>
+    public static void Prepare(Process process, int retry)
+    {
+        process.StartInfo.Environment[NonceVariable] = Guid.NewGuid().ToString("N");
+        // The retry count passes through unchanged, so the game side can tell a first launch from
+        // a recovery relaunch.
+        process.StartInfo.Environment["PRILEVIA_AUTH_RECOVERY_ATTEMPT"] = retry.ToString();
+        process.StartInfo.Environment["PRILEVIA_LAUNCHER_PID"] = Environment.ProcessId.ToString();
+    }
+}
