@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.Json;
 
 namespace LANDELIX.Core.Game;
 
@@ -24,5 +25,30 @@ public static class AuthenticationRecovery
         // a recovery relaunch.
         process.StartInfo.Environment["PRILEVIA_AUTH_RECOVERY_ATTEMPT"] = retry.ToString();
         process.StartInfo.Environment["PRILEVIA_LAUNCHER_PID"] = Environment.ProcessId.ToString();
+    }
+
+    /// <summary>
+    /// Reads and deletes the game's request file for this nonce. True only when the request names
+    /// this launch's process and was made no later than <paramref name="now"/>.
+    /// </summary>
+    public static bool Consume(string gameDirectory, string nonce, int pid, DateTimeOffset now)
+    {
+        var file = RequestPath(gameDirectory, nonce);
+        try
+        {
+            using var doc = JsonDocument.Parse(File.ReadAllText(file));
+            var root = doc.RootElement;
+            return root.ValueKind == JsonValueKind.Object
+                && root.TryGetProperty("pid", out var p) && p.TryGetInt32(out var requestPid) && requestPid == pid
+                && root.TryGetProperty("createdAt", out var c) && c.TryGetDateTimeOffset(out var createdAt) && createdAt <= now;
+        }
+        catch
+        {
+            return false;
+        }
+        finally
+        {
+            try { File.Delete(file); } catch { }
+        }
     }
 }

@@ -151,7 +151,7 @@ public sealed class HttpOperatorService : IOperatorService
 
     // ---------- 모드 ----------
 
-    public async Task<(int updated, int total)> UpdateModsAsync(string serverId, CancellationToken ct = default)
+    public async Task<(int Updated, int Total)> UpdateModsAsync(string serverId, CancellationToken ct = default)
     {
         var res = await Client(TimeSpan.FromMinutes(10)).PostAsync(Op(serverId, "mods/update"), null, ct);
         var r = await ReadAsync<OpModUpdateResponse>(res, ct);

@@ -25,8 +25,8 @@ public interface IOperatorService
     /// <summary>files.json 을 현재 파일 상태로 재생성. 재생성된 항목 수(서버가 알려줄 때만, 아니면 -1).</summary>
     Task<int> RegenerateManifestAsync(string serverId, CancellationToken ct = default);
 
-    /// <summary>'모드 일괄 갱신' — mods/*.jar 를 최신으로. (갱신 수, 실패 수).</summary>
-    Task<(int Updated, int Failed)> UpdateModsAsync(string serverId, CancellationToken ct = default);
+    /// <summary>'모드 일괄 갱신' — mods/*.jar 를 최신으로. (갱신 수, 검사한 수).</summary>
+    Task<(int Updated, int Total)> UpdateModsAsync(string serverId, CancellationToken ct = default);
 
     /// <summary>Modrinth 모드 검색(모드 이름 입력 자동완성).</summary>
     Task<IReadOnlyList<ModSearchResult>> SearchModsAsync(string serverId, string query, CancellationToken ct = default);

@@ -32,8 +32,3 @@ public interface ISessionService
         IProgress<LoginProgress>? progress = null);
     void SignOut();
 }
-
-/// <summary>
-/// Carries the device-code URL and user code shown during interactive login. Either may be null.
-/// </summary>
-public readonly record struct LoginProgress(string? VerificationUrl, string? UserCode, string? Detail);
