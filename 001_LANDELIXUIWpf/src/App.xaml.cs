@@ -90,12 +90,10 @@ public partial class App : Application
         services.AddTransient<LoginViewModel>();
         services.AddTransient<MainShellViewModel>();
         services.AddTransient<SettingsViewModel>();
-        services.AddTransient<UpdatePageViewModel>();
 
         // Page들 (네비게이션 통해서 표시됨)
         services.AddTransient<Pages.LoginPage>();
         services.AddTransient<Pages.MainShellPage>();
-        services.AddTransient<Pages.UpdatePage>();
 
         // Setting Window (LauncherWindow의 설정 버튼)
         services.AddTransient<SettingsWindow>();

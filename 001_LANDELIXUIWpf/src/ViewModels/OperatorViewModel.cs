@@ -223,7 +223,7 @@ public partial class OperatorViewModel : ObservableObject
     });
 
     public OperatorViewModel(IOperatorService op, string serverId, string displayName,
-        bool maintenanceEnabled, string? maintenanceMessage)
+        bool maintenanceEnabled, string? maintenanceMessage = null)
     {
         _op = op;
         ServerId = serverId;
