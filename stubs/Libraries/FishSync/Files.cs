@@ -11,17 +11,14 @@ namespace FishSyncClient
     /// <summary>A '/'-separated path relative to the synced folder.</summary>
     public sealed class RootedPath
     {
-        private RootedPath(string subPath, PathOptions options) { SubPath = subPath; Options = options; }
+        private RootedPath(string subPath) => SubPath = subPath;
 
         public string SubPath { get; }
-        public PathOptions Options { get; }
 
         public static RootedPath FromSubPath(string subPath, PathOptions options)
-            => new(subPath.Replace('\\', '/').TrimStart('/'), options);
+            => new(subPath.Replace('\\', '/').TrimStart('/'));
 
         public string GetFullPath(string root) => Path.GetFullPath(Path.Combine(root, SubPath));
-
-        public override string ToString() => SubPath;
     }
 }
 

@@ -41,11 +41,11 @@ namespace FishSyncClient.Syncer
         public IProgress<SyncFileByteProgress>? ByteProgress { get; set; }
     }
 
-    public record SyncResult(IReadOnlyList<RootedPath> DeletedFiles, IReadOnlyList<SyncFile> UpdatedFiles);
+    public record SyncResult(IReadOnlyList<RootedPath> DeletedFiles);
 
     public class ParallelSyncFilePairSyncer
     {
-        public int MaxParallelism { get; init; } = 4;
+        private const int MaxParallelism = 4;
 
         public Task SyncFilePairs(IEnumerable<(SyncFile Source, string Target)> pairs, SyncerOptions options)
             => Parallel.ForEachAsync(pairs,
@@ -99,7 +99,7 @@ namespace FishSyncClient.Syncer
                     .Select(sub => RootedPath.FromSubPath(sub, pathOptions))
                     .ToList()
                 : [];
-            return new SyncResult(deleted, pairs.Select(p => p.Source).ToList());
+            return new SyncResult(deleted);
         }
 
         public void DeleteLocalFiles(IEnumerable<RootedPath> files)
