@@ -122,10 +122,11 @@ op.MapPost("/mods/update", (string id) =>
 {
     int updated = 0, total = 0;
     var mods = store.ServerFile(id, "mods");
+    var catalog = store.Catalog();
     foreach (var jar in Directory.Exists(mods) ? Directory.GetFiles(mods, "*.jar") : [])
     {
         var name = Path.GetFileName(jar);
-        if (store.Catalog().FirstOrDefault(m => m.Versions.Any(v => m.JarName(v) == name)) is not { } mod) continue;
+        if (catalog.FirstOrDefault(m => m.Versions.Any(v => m.JarName(v) == name)) is not { } mod) continue;
         total++;
         if (name == mod.JarName(mod.Versions[^1])) continue;
         File.Delete(jar);
