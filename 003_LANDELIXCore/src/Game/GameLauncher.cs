@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net.Http;
 using System.Text.Encodings.Web;
@@ -32,6 +33,8 @@ public sealed class GameLauncher : IGameLauncher
     private readonly ILoggerFactory _loggerFactory;
     private readonly IGameSessionTracker _sessions;
     private readonly ILogger<GameLauncher> _logger;
+    // Instances whose launch is between the running check and process tracking.
+    private readonly ConcurrentDictionary<string, byte> _launching = new(StringComparer.OrdinalIgnoreCase);
 
     public GameLauncher(
         ILauncherPath path,
@@ -58,11 +61,12 @@ public sealed class GameLauncher : IGameLauncher
         int authenticationRetry = 0)
     {
         // Only one running process per instance is allowed; this is checked before any file is
-        // touched.
-        if (_sessions.IsRunning(instanceId))
+        // touched, and a launch still in progress for the instance counts as running.
+        if (_sessions.IsRunning(instanceId) || !_launching.TryAdd(instanceId, 0))
         {
             throw new InvalidOperationException("게임이 이미 실행 중입니다.\n게임을 종료한 뒤 다시 시도해주세요.");
         }
+        using var claim = new LaunchClaim(_launching, instanceId);
 
         var session = _session.Session ?? throw new InvalidOperationException("로그인이 필요합니다.");
         var info = detail.Launcher ?? throw new InvalidOperationException("서버 정보를 불러오지 못했습니다.");
@@ -463,5 +467,11 @@ public sealed class GameLauncher : IGameLauncher
         /// Runs on the reporting thread, so a UI consumer must marshal the call itself.
         /// </summary>
         public void Report(T value) => cb(value);
+    }
+
+    /// <summary>Releases an instance's launch claim when the launch returns or throws.</summary>
+    private sealed class LaunchClaim(ConcurrentDictionary<string, byte> launching, string instanceId) : IDisposable
+    {
+        public void Dispose() => launching.TryRemove(instanceId, out _);
     }
 }

@@ -7,7 +7,7 @@ using LANDELIX.Core.Services;
 namespace LANDELIX.Core.Game;
 
 /// <summary>
-/// 게임 인스턴스별 실행 추적 + 중지. 메모리(런처가 직접 띄운 것)에 더해 런처 DataDirectory 아래
+/// 게임 인스턴스별 실행 추적 + 중지. 메모리(런처가 직접 띄운 것과 PID 파일로 재부착한 것)에 더해 런처 DataDirectory 아래
 /// <c>running/&lt;instanceId&gt;.json</c> 파일로 PID 를 영속 기록한다. 그래서 다른 인스턴스를 클릭하거나 재실행해
 /// 런처 메모리의 Process 핸들이 바껴도 "실행 중" 표시와 중지 기능이 유지된다(재시작 직후 포함).
 /// </summary>
@@ -170,10 +170,11 @@ public sealed class GameSessionTracker : IGameSessionTracker
 
     private void OnExited(string instanceId, Process process)
     {
-        // Removes only when the map still holds this same handle, so the exit of a replaced
-        // process can't evict its successor.
-        if (_live.TryGetValue(instanceId, out Process? cur) && ReferenceEquals(cur, process))
-            _live.TryRemove(instanceId, out _);
+        // Once the map holds another handle, this is the exit of a replaced process, and its
+        // successor's entry, PID file and window state stay.
+        if (_live.TryGetValue(instanceId, out Process? cur) && !ReferenceEquals(cur, process))
+            return;
+        _live.TryRemove(new KeyValuePair<string, Process>(instanceId, process));
         Cleanup(instanceId);
         Changed?.Invoke(this, instanceId);
     }
@@ -243,14 +244,14 @@ public sealed class GameSessionTracker : IGameSessionTracker
                 WindowState state = _windows.GetOrAdd(instanceId, _ => new WindowState { Seen = rec.WindowSeen });
                 if (rec.WindowSeen) state.Seen = true;
                 NoteWindow(instanceId, found);
-                return found;
+                // Cached so later polls reuse this handle instead of opening a new one each time.
+                return _live.GetOrAdd(instanceId, found);
             }
         }
         catch (ArgumentException) { /* 프로세스 없음 */ }
         catch (Exception ex) { _logger.LogDebug(ex, "pid lookup failed ({Id})", instanceId); }
 
-        // Dispose runs only on mismatch or failure. A match returns the handle to the caller
-        // without caching it in _live.
+        // Dispose runs only on mismatch or failure. A match is cached in _live and returned.
         found?.Dispose();
         Cleanup(instanceId);
         return null;

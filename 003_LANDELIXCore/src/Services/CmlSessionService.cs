@@ -27,6 +27,9 @@ public sealed class CmlSessionService : ISessionService
     private Task<IPublicClientApplication>? _msalApplication;
     private CancellationTokenSource? _activeLogin;
     private readonly SemaphoreSlim _operation = new(1, 1);
+    // Held by SignOut's state change and by a login's generation check through storing its
+    // session, so a sign-out lands either before that check or after the session is stored.
+    private readonly object _commit = new();
     private MSession? _session;
     private int _generation;
     private volatile bool _signedOut;
@@ -94,21 +97,24 @@ public sealed class CmlSessionService : ISessionService
             // A library call that ignored the token could still return after the timeout; this
             // turns that late result into the cancellation path.
             linked.Token.ThrowIfCancellationRequested();
-            if (generation != Volatile.Read(ref _generation)) return false;
-            if (!next.CheckIsValid())
+            lock (_commit)
             {
-                LastError = "Minecraft 계정 정보를 확인하지 못했습니다. Java Edition을 보유한 계정으로 다시 로그인해 주세요.";
-                return false;
+                if (generation != Volatile.Read(ref _generation)) return false;
+                if (!next.CheckIsValid())
+                {
+                    LastError = "Minecraft 계정 정보를 확인하지 못했습니다. Java Edition을 보유한 계정으로 다시 로그인해 주세요.";
+                    return false;
+                }
+                if (interactive)
+                {
+                    File.Delete(SignedOutMarker);
+                    _settings.Value.AuthenticationHandler = method;
+                    _settings.Save();
+                    _signedOut = false;
+                }
+                _session = next;
+                return true;
             }
-            if (interactive)
-            {
-                File.Delete(SignedOutMarker);
-                _settings.Value.AuthenticationHandler = method;
-                _settings.Save();
-                _signedOut = false;
-            }
-            _session = next;
-            return true;
         }
         catch (OperationCanceledException)
         {
@@ -260,9 +266,12 @@ public sealed class CmlSessionService : ISessionService
     {
         // The generation bump comes first so an in-flight login sees the change before it can
         // store its session.
-        Interlocked.Increment(ref _generation);
-        _signedOut = true;
-        _session = null;
+        lock (_commit)
+        {
+            Interlocked.Increment(ref _generation);
+            _signedOut = true;
+            _session = null;
+        }
         LastError = null;
         try { Directory.CreateDirectory(AuthenticationDirectory); File.WriteAllText(SignedOutMarker, "signed-out"); }
         catch (Exception ex)
