@@ -39,7 +39,13 @@ public partial class App : Application
             }
 
             var installDir = InstallService.ResolveInstallDir();
-            await InstallService.SilentUpdateAsync(installDir);
+            try { await InstallService.SilentUpdateAsync(installDir); }
+            catch (Exception ex)
+            {
+                // A failed update is shown instead of ending the installer with no message; the
+                // launcher is still started again below.
+                MessageBox.Show("업데이트 중 오류가 발생했습니다.\n" + ex.Message, "PRILEVIA", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
             // The update closed the running launcher, so it is started again.
             var exe = Path.Combine(installDir, "launcher", InstallService.GameExe);
             try { if (File.Exists(exe)) Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true }); }

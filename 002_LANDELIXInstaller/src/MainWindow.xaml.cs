@@ -33,9 +33,19 @@ public partial class MainWindow : Window
             {
                 lblProgTitle.Text = "설치 중…";
                 Show(pnlProgress);
-                await InstallService.InstallAsync(new InstallOptions(_installDir, false, false, false),
-                    BuildProgress());
-                Show(pnlFinish);
+                try
+                {
+                    await InstallService.InstallAsync(new InstallOptions(_installDir, false, false, false),
+                        BuildProgress());
+                    Show(pnlFinish);
+                }
+                catch (Exception ex)
+                {
+                    // As with a manual install, the failure is shown and the options page returns.
+                    MessageBox.Show(this, "설치 중 오류가 발생했습니다.\n" + ex.Message, "PRILEVIA",
+                        MessageBoxButton.OK, MessageBoxImage.Warning);
+                    Show(pnlOptions);
+                }
             };
         }
 
