@@ -41,7 +41,7 @@ public partial class OperatorViewModel : ObservableObject
         if (dlg.ShowDialog() != true || dlg.FileNames.Length == 0) return;
         // Normalises the target folder: " /mods\\extra/ " becomes "mods/extra". An empty result
         // uploads to the root with the bare file name.
-        var folder = UploadFolder.Trim().Trim('/').Replace('\\', '/');
+        var folder = UploadFolder.Trim().Replace('\\', '/').Trim('/');
         await RunAsync("업로드 준비…", async () =>
         {
             // The dialog's file list is read inside the gated work, after the dialog has closed.
