@@ -12,7 +12,7 @@ namespace LANDELIX.Installer;
 public static class InstallService
 {
     public const string AppName = "PRILEVIA";
-    public const string AppVersion = "2026092001";   // yyMMddNN
+    public const string AppVersion = "2026092001";   // yyyyMMddNN
     public const string Publisher = "PRILEVIA";
     public const string GameExe = "PRILEVIA.exe";
 
@@ -23,7 +23,7 @@ public static class InstallService
     public static string DefaultInstallDir => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PRILEVIA");
 
-    /// 설치 경로 해석 (0.7): 레지스트리 InstallLocation 우선, 없으면 %APPDATA%\PRILEVIA (첫 설치 기본값).
+    /// 설치 경로 해석: 레지스트리 InstallLocation 우선, 없으면 %APPDATA%\PRILEVIA (첫 설치 기본값).
     public static string ResolveInstallDir()
     {
         // Reading from HKCU means only the current user's install is found, with no admin rights
@@ -35,7 +35,7 @@ public static class InstallService
         return string.IsNullOrWhiteSpace(p) ? DefaultInstallDir : p;
     }
 
-    /// 소리 없는 자동 업데이트 (1.0) — UI/안내 없이 새 payload 덮어쓰기.
+    /// 소리 없는 자동 업데이트 — UI/안내 없이 새 payload 덮어쓰기.
     public static async Task SilentUpdateAsync(string installDir)
     {
         // Only launcher\ is rewritten here, so data\ and games\ beside it survive an update.
@@ -145,7 +145,7 @@ public static class InstallService
         {
             // Cancellation is checked once per entry, so files already extracted stay on disk.
             ct.ThrowIfCancellationRequested();
-            // payload 내부 중첩 launcher\ 폴더(`launcher\PRILEVIA.exe` 엔트리 구 포맷) 안전하게 벗기기 (0.7)
+            // payload 내부 중첩 launcher\ 폴더(`launcher\PRILEVIA.exe` 엔트리 구 포맷) 안전하게 벗기기
             // — `PRILEVIA\launcher\launcher\...` 같은 이중 경로 차단.
             var name = entry.FullName.Replace('\\', '/');
             // Entries from the older layout that start with launcher/ are stripped once, so they

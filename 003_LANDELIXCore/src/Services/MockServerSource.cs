@@ -3,7 +3,7 @@ using LANDELIX.Core.Models;
 namespace LANDELIX.Core.Services;
 
 /// <summary>
-/// Phase 1 전용 가짜 서버 데이터.
+/// 가짜 서버 데이터.
 /// </summary>
 public sealed class MockServerSource : IServerSource
 {

@@ -3,7 +3,7 @@ using CmlLib.Core.Auth;
 namespace LANDELIX.Core.Services;
 
 /// <summary>
-/// Phase 1 전용 가짜 세션.
+/// 가짜 세션.
 /// 전체 로그인 UI/상태 흐름 검증 목적이며 실제 인증을 수행하지 않습니다.
 /// 세션은 <see cref="MSession.CreateOfflineSession"/> 으로 만듭니다.
 /// </summary>
