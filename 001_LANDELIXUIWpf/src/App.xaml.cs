@@ -43,10 +43,10 @@ public partial class App : Application
         services.AddLogging();
 
         services.AddSingleton<IConfiguration>(configure);
-        services.Configure<LauncherConfig>(configure.GetSection("Launcher"));
-        services.Configure<LauncherPathConfig>(configure.GetSection("LauncherPath"));
-        services.Configure<UpdaterConfig>(configure.GetSection("Updater"));
-        services.Configure<BackendConfig>(configure.GetSection("Backend"));
+        services.Configure<LauncherConfig>(configure.GetSection(LauncherConfig.Name));
+        services.Configure<LauncherPathConfig>(configure.GetSection(LauncherPathConfig.Name));
+        services.Configure<UpdaterConfig>(configure.GetSection(UpdaterConfig.Name));
+        services.Configure<BackendConfig>(configure.GetSection(BackendConfig.Name));
         services.AddSingleton<ILauncherPath, LauncherPath>();
 
         services.AddSingleton<ICustomWebUi, WpfLoginWebUi>();
@@ -107,7 +107,7 @@ public partial class App : Application
         // This is bound directly from the configuration instead of through IOptions, because the
         // mutex check needs its values before any service is resolved.
         var launcherConfig =
-            configure.GetSection("Launcher").Get<LauncherConfig>() ?? new LauncherConfig();
+            configure.GetSection(LauncherConfig.Name).Get<LauncherConfig>() ?? new LauncherConfig();
 
         // 중복 실행 확인 - local mutex
         if (launcherConfig.UseAppMutex && !string.IsNullOrEmpty(launcherConfig.AppMutex))

@@ -160,7 +160,7 @@ public partial class MainWindow : Window
         // same way InstallService does, and a missing exe is skipped.
         if (!_uninstall && chkRun.IsChecked == true)
         {
-            var exe = Path.Combine(_installDir, "launcher", "PRILEVIA.exe");
+            var exe = Path.Combine(_installDir, "launcher", InstallService.GameExe);
             try { if (File.Exists(exe)) Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true }); }
             catch { }
         }

@@ -94,7 +94,7 @@ public partial class LoginViewModel : ObservableObject
 
         // Device code sign-in gets 10 minutes because the user types the code on another device;
         // browser sign-in times out after 5.
-        using var attempt = new CancellationTokenSource(TimeSpan.FromMinutes(SelectedLoginMethodId == "MsalDeviceCode" ? 10 : 5));
+        using var attempt = new CancellationTokenSource(TimeSpan.FromMinutes(SelectedLoginMethodId == LoginMethods.DeviceCode ? 10 : 5));
         try
         {
             _attempt = attempt;
@@ -174,7 +174,7 @@ public partial class LoginViewModel : ObservableObject
         if (IsBusy) return;
         // Forces the browser method, which is also saved as the remembered choice before signing
         // in.
-        SelectedLoginMethodId = "MsalCodeFlow";
+        SelectedLoginMethodId = LoginMethods.Browser;
         await LoginAsync();
     }
 

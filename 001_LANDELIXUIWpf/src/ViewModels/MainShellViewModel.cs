@@ -486,7 +486,7 @@ public partial class MainShellViewModel : ObservableObject
         {
             // Without the recovery nonce in the process environment, a sign-in rejection cannot be
             // tied to this launch, so no retry is attempted.
-            if (!process.StartInfo.Environment.TryGetValue("PRILEVIA_AUTH_RECOVERY_NONCE", out var nonce) || nonce is null) return;
+            if (!process.StartInfo.Environment.TryGetValue(AuthenticationRecovery.NonceVariable, out var nonce) || nonce is null) return;
             var pid = process.Id;
             await process.WaitForExitAsync(_lifetime.Token);
             // At most one automatic retry happens per user-initiated connect, since retry starts

@@ -60,12 +60,12 @@ public sealed class CmlSessionService : ISessionService
     public string? LastError { get; private set; }
 
     public Task<bool> AuthenticateSilentlyAsync(CancellationToken ct = default)
-        => RunLoginAsync(AuthenticateCachedAsync, ct, TimeSpan.FromSeconds(25), false, "MsalCodeFlow");
+        => RunLoginAsync(AuthenticateCachedAsync, ct, TimeSpan.FromSeconds(25), false, LoginMethods.Browser);
 
     public Task<bool> AuthenticateInteractivelyAsync(CancellationToken ct = default, IProgress<LoginProgress>? progress = null)
     {
         var method = LoginMethods.Normalize(_settings.Value.AuthenticationHandler);
-        var timeout = TimeSpan.FromMinutes(method == "MsalDeviceCode" ? 10 : 5);
+        var timeout = TimeSpan.FromMinutes(method == LoginMethods.DeviceCode ? 10 : 5);
         return RunLoginAsync(token => AuthenticateNewAsync(method, progress, token), ct, timeout, interactive: true, method);
     }
 
@@ -168,16 +168,16 @@ public sealed class CmlSessionService : ISessionService
         NestedAuthenticator session = Handler.CreateAuthenticatorWithNewAccount(ct);
         progress?.Report(new LoginProgress(method switch
         {
-            "WebView2" => "런처 내 Microsoft 로그인창을 여는 중입니다…",
-            "MsalDeviceCode" => "Microsoft 로그인 코드를 요청하고 있습니다…",
+            LoginMethods.Embedded => "런처 내 Microsoft 로그인창을 여는 중입니다…",
+            LoginMethods.DeviceCode => "Microsoft 로그인 코드를 요청하고 있습니다…",
             _ => "기본 웹브라우저에서 Microsoft 로그인을 완료해 주세요."
         }));
         session.AddMsalOAuth(application, msal =>
         {
             return method switch
             {
-                "WebView2" => msal.Interactive(builder => builder.WithCustomWebUi(_embeddedWebUi)),
-                "MsalDeviceCode" => msal.DeviceCode(result =>
+                LoginMethods.Embedded => msal.Interactive(builder => builder.WithCustomWebUi(_embeddedWebUi)),
+                LoginMethods.DeviceCode => msal.DeviceCode(result =>
                 {
                     // The address is shown to the user to open, so anything that is not an
                     // absolute https URL is rejected before display.
@@ -320,8 +320,8 @@ public sealed class CmlSessionService : ISessionService
 
         return method switch
         {
-            "WebView2" => "내장 로그인창에서 로그인을 완료하지 못했습니다. 기본 웹브라우저 또는 기기 코드로 다시 로그인해 주세요.",
-            "MsalDeviceCode" => "기기 코드 로그인을 완료하지 못했습니다. 새 코드를 요청하거나 기본 웹브라우저로 다시 로그인해 주세요.",
+            LoginMethods.Embedded => "내장 로그인창에서 로그인을 완료하지 못했습니다. 기본 웹브라우저 또는 기기 코드로 다시 로그인해 주세요.",
+            LoginMethods.DeviceCode => "기기 코드 로그인을 완료하지 못했습니다. 새 코드를 요청하거나 기본 웹브라우저로 다시 로그인해 주세요.",
             _ => "웹브라우저 로그인을 완료하지 못했습니다. 기기 코드 방식으로 다시 시도해 주세요."
         };
     }
