@@ -127,7 +127,7 @@ public partial class App : Application
         }
 
         // 탐색기 아이콘 보정(쇼트컷이 항상 실행파일 아이콘을 가리키도록)
-        LANDELIX.WindowsIntegration.LauncherShellIcons.Repair(AppContext.BaseDirectory);
+        LauncherShellIcons.Repair(AppContext.BaseDirectory);
 
         // Navigation 서비스에 LauncherWindow를 attach
         var nav = _services.GetRequiredService<INavigationService>();

@@ -197,7 +197,7 @@ public partial class LoginViewModel : ObservableObject
     private void OpenDeviceLogin()
     {
         // Only absolute https addresses are opened; anything else is ignored without a message.
-        if (DeviceCode is not null && Uri.TryCreate(DeviceCode.VerificationUri, UriKind.Absolute, out var uri) && uri.Scheme == System.Uri.UriSchemeHttps)
+        if (DeviceCode is not null && Uri.TryCreate(DeviceCode.VerificationUri, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps)
             Shell.OpenUrl(uri.AbsoluteUri);
     }
 

@@ -369,11 +369,11 @@ public partial class MainShellViewModel : ObservableObject
         if (_backgroundImages.TryGetValue(url, out var cached)) return cached;
         try
         {
-            var image = new BitmapImage(new Uri(url!));
+            var image = new BitmapImage(new Uri(url));
             // Keeps no more than 8 backgrounds in the cache by dropping one entry before adding a
             // new one.
             if (_backgroundImages.Count >= 8) _backgroundImages.Remove(_backgroundImages.Keys.First());
-            _backgroundImages[url!] = image;
+            _backgroundImages[url] = image;
             // A failed download is evicted so that the next selection of that server tries again
             // instead of reusing a broken image.
             image.DownloadFailed += (_, _) => _backgroundImages.Remove(url);

@@ -228,7 +228,7 @@ public sealed class GameLauncher : IGameLauncher
         var pathOptions = new PathOptions();
         // A single algorithm applies to every hash in the manifest; it defaults to sha1 when none
         // is given.
-        var alg = string.IsNullOrEmpty(manifest.HashAlgorithm) ? "sha1" : manifest.HashAlgorithm!;
+        var alg = string.IsNullOrEmpty(manifest.HashAlgorithm) ? "sha1" : manifest.HashAlgorithm;
         var files = manifest.Files
             .Where(f => !string.IsNullOrEmpty(f.Path) && !string.IsNullOrEmpty(f.Url))
             .Select(f => (SyncFile)new ReadableHttpSyncFile(RootedPath.FromSubPath(f.Path, pathOptions), http)
@@ -239,14 +239,14 @@ public sealed class GameLauncher : IGameLauncher
                     Checksum = string.IsNullOrEmpty(f.Hash) ? null : new SyncFileChecksum(alg, f.Hash!),
                 },
                 Uploaded = DateTimeOffset.MinValue,
-                Location = new Uri(f.Url!),
+                Location = new Uri(f.Url),
             })
             .ToList();
 
         var agg = new ConcurrentByteProgressAggregator();
         var options = new SyncerOptions
         {
-            Excludes = BuildExcludes(detail.Launcher!, info.Excludes),
+            Excludes = BuildExcludes(info, info.Excludes),
             CancellationToken = ct,
             ByteProgress = new CbProgress<SyncFileByteProgress>(e => agg.Report(e.Progress)),
         };
@@ -375,8 +375,7 @@ public sealed class GameLauncher : IGameLauncher
             var list = ReadOptionList(lines, "resourcePacks");
             if (list == null)
             {
-                list = [];
-                list.Add("vanilla");
+                list = ["vanilla"];
             }
 
             // 우리 팩을 맨 뒤로.
@@ -431,11 +430,11 @@ public sealed class GameLauncher : IGameLauncher
         {
             // A value that is not valid JSON is read as an empty list, so the write that follows
             // replaces it.
-            return JsonSerializer.Deserialize<List<string>>(value) ?? Array.Empty<string>().ToList();
+            return JsonSerializer.Deserialize<List<string>>(value) ?? [];
         }
         catch (JsonException)
         {
-            return Array.Empty<string>().ToList();
+            return [];
         }
     }
 

@@ -195,11 +195,9 @@ public sealed class GameSessionTracker : IGameSessionTracker
         {
             string file = GetPidFile(instanceId);
             Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-            int pid = process.Id;
-            string name = SafeName(process);
             // Start time and name are stored so that a later attach can reject a reused PID that
             // now belongs to another program.
-            var rec = new PidRecord(pid, name, process.StartTime.ToUniversalTime().Ticks, windowSeen);
+            var rec = new PidRecord(process.Id, SafeName(process), process.StartTime.ToUniversalTime().Ticks, windowSeen);
             File.WriteAllText(file, JsonSerializer.Serialize(rec));
         }
         catch (Exception ex) { _logger.LogWarning(ex, "pid file write failed ({Id})", instanceId); }

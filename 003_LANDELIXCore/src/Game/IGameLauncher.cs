@@ -14,7 +14,7 @@ public interface IGameLauncher
     Task<System.Diagnostics.Process> LaunchAsync(
         string instanceId,
         ServerDetail detail,
-        LANDELIX.Core.UserSettings.UserSetting setting,
+        UserSetting setting,
         IProgress<string> status,
         IProgress<double> percent,
         CancellationToken ct = default,

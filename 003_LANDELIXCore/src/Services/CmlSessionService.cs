@@ -151,7 +151,7 @@ public sealed class CmlSessionService : ISessionService
         Directory.CreateDirectory(AuthenticationDirectory);
         // The build task is cached so concurrent callers share one MSAL application and one token
         // cache file.
-        _msalApplication ??= XboxAuthNet.Game.Msal.MsalClientHelper.BuildApplicationWithCache(MicrosoftClientId, new MsalCacheSettings
+        _msalApplication ??= MsalClientHelper.BuildApplicationWithCache(MicrosoftClientId, new MsalCacheSettings
         {
             CacheDir = AuthenticationDirectory,
             CacheFileName = "microsoft-account-cache.bin"

@@ -134,11 +134,10 @@ public static class LauncherShellIcons
                             Notify(lnk);
                             repaired++;
                         }
-                        catch (Exception ex)
+                        catch
                         {
                             // A shortcut that cannot be read or saved is skipped so the rest of
                             // the scan continues.
-                            _ = ex;
                         }
                         finally
                         {
@@ -154,9 +153,8 @@ public static class LauncherShellIcons
                 }
             }
         }
-        catch (Exception ex)
+        catch
         {
-            _ = ex;
         }
         finally
         {
@@ -186,9 +184,8 @@ public static class LauncherShellIcons
                     key!.SetValue("DisplayIcon", exe + ",0");
                 }
             }
-            catch (Exception ex)
+            catch
             {
-                _ = ex;
             }
         }
 
