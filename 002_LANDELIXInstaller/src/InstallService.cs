@@ -50,19 +50,19 @@ public static class InstallService
         SaveResourceTo("LANDELIX.Installer.Resources.icon.ico", ico);
 
         // 새 uninstaller.exe 로 교체
-        var installer = Path.Combine(installDir, "uninstaller.exe");
+        var uninstaller = Path.Combine(installDir, "uninstaller.exe");
         try
         {
             // This copies only ProcessPath, with no assembly-location fallback, and a failed copy
             // leaves the old uninstaller.exe in place.
             var me = Environment.ProcessPath;
-            if (!string.IsNullOrEmpty(me) && File.Exists(me)) File.Copy(me, installer, overwrite: true);
+            if (!string.IsNullOrEmpty(me) && File.Exists(me)) File.Copy(me, uninstaller, overwrite: true);
         }
         catch { }
 
         // Rewriting the key keeps DisplayVersion and the uninstall strings current. Shortcuts and
         // the Run value are left as the user set them.
-        WriteUninstallRegistry(installDir, launcherDir, installer);
+        WriteUninstallRegistry(installDir, launcherDir, uninstaller);
 
         LANDELIX.WindowsIntegration.LauncherShellIcons.Repair(launcherDir, null, true);
     }
@@ -96,17 +96,17 @@ public static class InstallService
         progress.Report(("등록 중…", 0.95));
 
         // 제거 도우미: 인스톨러 자신을 설치 루트로 복사
-        var installer = Path.Combine(opt.InstallDir, "uninstaller.exe");
+        var uninstaller = Path.Combine(opt.InstallDir, "uninstaller.exe");
         try
         {
             var me = Environment.ProcessPath ?? Assembly.GetExecutingAssembly().Location;
-            if (!string.IsNullOrEmpty(me) && File.Exists(me)) File.Copy(me, installer, overwrite: true);
+            if (!string.IsNullOrEmpty(me) && File.Exists(me)) File.Copy(me, uninstaller, overwrite: true);
         }
         catch { }
 
         // Registry entries are written only after the files are in place, so a failed extraction
         // leaves no entry in Programs and Features.
-        WriteUninstallRegistry(opt.InstallDir, launcherDir, installer);
+        WriteUninstallRegistry(opt.InstallDir, launcherDir, uninstaller);
 
         LANDELIX.WindowsIntegration.LauncherShellIcons.Repair(launcherDir, null, true);
 

@@ -78,9 +78,9 @@ public sealed class GameLauncher : IGameLauncher
         var gameDir = _path.GetGameDirectory(instanceId);
         // Native libraries go under the launcher data directory, while runtime and assets stay
         // shared in the OS default game path.
-        var dataDirectory = System.IO.Path.Combine(_path.GetDataDirectory(), "native");
+        var nativeDirectory = System.IO.Path.Combine(_path.GetDataDirectory(), "native");
         var systemDirectory = MinecraftPath.GetOSDefaultPath();
-        var mcPath = new PrileviaMinecraftPath(gameDir, dataDirectory, _loggerFactory.CreateLogger<PrileviaMinecraftPath>())
+        var mcPath = new PrileviaMinecraftPath(gameDir, nativeDirectory, _loggerFactory.CreateLogger<PrileviaMinecraftPath>())
         {
             Runtime = System.IO.Path.Combine(systemDirectory, "runtime"),
             Assets = System.IO.Path.Combine(systemDirectory, "assets"),

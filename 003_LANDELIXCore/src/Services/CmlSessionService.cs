@@ -165,14 +165,14 @@ public sealed class CmlSessionService : ISessionService
     private async Task<MSession> AuthenticateNewAsync(string method, IProgress<LoginProgress>? progress, CancellationToken ct)
     {
         var application = await GetMsalApplicationAsync().ConfigureAwait(false);
-        NestedAuthenticator session = Handler.CreateAuthenticatorWithNewAccount(ct);
+        NestedAuthenticator authenticator = Handler.CreateAuthenticatorWithNewAccount(ct);
         progress?.Report(new LoginProgress(method switch
         {
             LoginMethods.Embedded => "런처 내 Microsoft 로그인창을 여는 중입니다…",
             LoginMethods.DeviceCode => "Microsoft 로그인 코드를 요청하고 있습니다…",
             _ => "기본 웹브라우저에서 Microsoft 로그인을 완료해 주세요."
         }));
-        session.AddMsalOAuth(application, msal =>
+        authenticator.AddMsalOAuth(application, msal =>
         {
             return method switch
             {
@@ -198,8 +198,8 @@ public sealed class CmlSessionService : ISessionService
                     }))
             };
         });
-        AddXboxAndMinecraft(session);
-        var result = await session.ExecuteForLauncherAsync().ConfigureAwait(false);
+        AddXboxAndMinecraft(authenticator);
+        var result = await authenticator.ExecuteForLauncherAsync().ConfigureAwait(false);
         progress?.Report(new LoginProgress("Minecraft 계정 확인을 완료했습니다."));
         return result;
     }
